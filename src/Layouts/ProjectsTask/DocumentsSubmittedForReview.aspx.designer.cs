@@ -1,0 +1,7 @@
+namespace ProjectsTask.Layouts.ProjectsTask
+{
+    public partial class DocumentsSubmittedForReview
+    {
+        protected global::System.Web.UI.UserControl UCDocumentsSubmittedForReview;
+    }
+}
