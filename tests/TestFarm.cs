@@ -65,14 +65,14 @@ namespace ProjectsTask.Tests
             internal string From, To, Subject, Body;
         }
 
-        // Messages the SMTP server stored in its Maildir for this address.
-        internal static List<Mail> MailTo(string address)
+        // Messages the SMTP server stored in its Maildir that this address sent or received.
+        internal static List<Mail> Mails(string address)
         {
             string dir = Path.Combine(Environment.GetEnvironmentVariable("PROJECTSTASK_MAILDIR") ?? "/tmp/projectstask-mail", "new");
             if (!Directory.Exists(dir))
                 return new List<Mail>();
             return Directory.GetFiles(dir).Select(f => Parse(File.ReadAllText(f)))
-                .Where(m => m.To.IndexOf(address, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                .Where(m => (m.To + " " + m.From).IndexOf(address, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
         }
 
         private static Mail Parse(string raw)

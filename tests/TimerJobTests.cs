@@ -30,7 +30,7 @@ namespace ProjectsTask.Tests
                 foreach (SPContentDatabase db in site.WebApplication.ContentDatabases)
                     job.Execute(db.Id);
 
-            TestFarm.Mail mail = TestFarm.MailTo(TestFarm.Email(author)).Single();
+            TestFarm.Mail mail = TestFarm.Mails(TestFarm.Email(author)).Single();
             Assert.Equal("Task DueDate - Fabrikam User", mail.Subject);
             Assert.Contains("DueToday.docx", mail.Body);
         }
