@@ -160,7 +160,7 @@ namespace Microsoft.SharePoint
         public SPSite Site { get; private set; }
         public SPWeb Web { get; private set; }
 
-        // The web that the current request's URL falls in; null outside a request.
+        // The web that the current request's URL falls in, as requested before any rewrite; null outside a request.
         public static SPContext Current
         {
             get
@@ -171,7 +171,7 @@ namespace Microsoft.SharePoint
                 SPContext context = http.Items["SPContext"] as SPContext;
                 if (context == null)
                 {
-                    SiteData site = SPFarm.Local.FindSite(http.Request.Url.GetLeftPart(UriPartial.Path));
+                    SiteData site = SPFarm.Local.FindSite(new Uri(http.Request.Url, http.Request.RawUrl).GetLeftPart(UriPartial.Path));
                     if (site == null)
                         return null;
                     context = new SPContext { Site = new SPSite(site) };

@@ -23,9 +23,10 @@ namespace Microsoft.SharePoint.WebControls
     {
         public int SharePointGroupID { get; set; }
 
+        // The logins of the accounts that resolve; set, the accounts to show.
         public string CommaSeparatedAccounts
         {
-            get { return Text; }
+            get { return string.Join(",", ResolvedEntities.Cast<PickerEntity>().Select(e => e.Key)); }
             set { Text = value; }
         }
 
@@ -51,7 +52,7 @@ namespace Microsoft.SharePoint.WebControls
         // Keeps only the accounts that resolve.
         public void Validate()
         {
-            Text = string.Join(",", ResolvedEntities.Cast<PickerEntity>().Select(e => e.Key));
+            Text = CommaSeparatedAccounts;
         }
     }
 
