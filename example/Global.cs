@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
@@ -10,10 +12,11 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using ProjectsTask.Features.Feature;
 using ProjectsTask.Features.ProjectTaskEventHandler;
+using ProjectsTask.SqlServer;
 
 namespace ProjectsTask.Example
 {
-    // SharePoint's part: builds the farm at start, serves every web's /_layouts and /_CONTROLTEMPLATES
+    // SharePoint's part: builds the farm at start, starts the content database's stand-in, serves every web's /_layouts and /_CONTROLTEMPLATES
     // from the one deployed copy, shows list views and runs the registered timer jobs on their schedule.
     public class Global : HttpApplication
     {
@@ -35,6 +38,8 @@ namespace ProjectsTask.Example
             AddProject(app, "/sites/proj1", "Project One");
             AddProject(app, "/sites/proj2", "Project Two");
             HttpContext.Current = start;
+            string server = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["ASPNET_WSS_Content1"].ConnectionString).DataSource;
+            new ContentDatabase(int.Parse(server.Substring(server.IndexOf(',') + 1))).Start();
             timer = new Timer(RunJobs, app, 60000, 60000);
         }
 

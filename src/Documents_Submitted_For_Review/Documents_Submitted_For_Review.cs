@@ -14,6 +14,9 @@ namespace ProjectsTask.Documents_Submitted_For_Review
         // Visual Studio might automatically update this path when you change the Visual Web Part project item.
         private const string _ascxPath = @"~/_CONTROLTEMPLATES/ProjectsTask/Documents Submitted For Review/Documents Submitted For ReviewUserControl.ascx";
 
+        // Mono's WebPart throws from Direction when it renders; the part has no direction of its own.
+        public override ContentDirection Direction { get { return ContentDirection.NotSet; } set { } }
+
         /// <summary>
         /// The user control at _ascxPath holds the entire UI. This part only hosts it.
         /// </summary>
