@@ -125,18 +125,15 @@ namespace Microsoft.SharePoint.Administration
         {
             Name = name;
             Parent = service;
-            LockType = lockType;
         }
 
         public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
         {
             Name = name;
             Parent = webApplication;
-            LockType = lockType;
         }
 
         public string Title { get; set; }
-        public SPJobLockType LockType { get; private set; }
         public SPSchedule Schedule { get; set; }
 
         public virtual void Execute(Guid targetInstanceId) { }
@@ -163,8 +160,6 @@ namespace Microsoft.SharePoint.Administration
     {
         private readonly SPWebApplication app;
         internal SPJobDefinitionCollection(SPWebApplication app) { this.app = app; }
-
-        public int Count { get { return app.Jobs.Count; } }
 
         // A copy is enumerated, so a job may be deleted while the loop runs.
         public IEnumerator<SPJobDefinition> GetEnumerator() { return app.Jobs.ToList().GetEnumerator(); }

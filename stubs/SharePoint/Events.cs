@@ -22,20 +22,15 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public sealed class SPEventReceiverDefinitionCollection : IEnumerable<SPEventReceiverDefinition>
+    public sealed class SPEventReceiverDefinitionCollection
     {
         private readonly List<SPEventReceiverDefinition> definitions;
         internal SPEventReceiverDefinitionCollection(List<SPEventReceiverDefinition> definitions) { this.definitions = definitions; }
-
-        public int Count { get { return definitions.Count; } }
 
         public void Add(SPEventReceiverType receiverType, string assembly, string className)
         {
             definitions.Add(new SPEventReceiverDefinition { Type = receiverType, Assembly = assembly, Class = className });
         }
-
-        public IEnumerator<SPEventReceiverDefinition> GetEnumerator() { return definitions.ToList().GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class SPItemEventReceiver

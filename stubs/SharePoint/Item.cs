@@ -54,7 +54,6 @@ namespace Microsoft.SharePoint
 
         public SPList ParentList { get; private set; }
         public SPWeb Web { get { return ParentList.ParentWeb; } }
-        internal SPWeb ParentWeb { get { return ParentList.ParentWeb; } }
         public int ID { get { return data == null ? 0 : data.Id; } }
         public SPFieldCollection Fields { get { return ParentList.Fields; } }
         public string Name { get { return (Stored(Field("FileLeafRef")) ?? Stored(Field("Title")) ?? "").ToString(); } }
@@ -99,7 +98,7 @@ namespace Microsoft.SharePoint
             string lookup = ((SPFieldUser)field).LookupField;
             return string.Join(";#", ids.Select(id =>
             {
-                SPUser user = ParentWeb.SiteUsers.FirstOrDefault(u => u.ID == id);
+                SPUser user = Web.SiteUsers.FirstOrDefault(u => u.ID == id);
                 return id + ";#" + (user == null ? "" : lookup == "EMail" ? user.Email : user.LoginName);
             }));
         }
@@ -159,7 +158,7 @@ namespace Microsoft.SharePoint
         {
             if (data == null)
             {
-                SPUser user = ParentWeb.CurrentUser;
+                SPUser user = Web.CurrentUser;
                 if (user != null && !values.ContainsKey("Author"))
                     values["Author"] = new List<int> { user.ID };
                 if (user != null && !values.ContainsKey("Editor"))
@@ -188,10 +187,10 @@ namespace Microsoft.SharePoint
 
         private SPItemEventProperties EventProperties()
         {
-            SPUser user = ParentWeb.CurrentUser;
+            SPUser user = Web.CurrentUser;
             return new SPItemEventProperties
             {
-                ListItem = this, ListId = ParentList.ID, ListTitle = ParentList.Title, Web = ParentWeb,
+                ListItem = this, ListId = ParentList.ID, ListTitle = ParentList.Title, Web = Web,
                 CurrentUserId = user == null ? 0 : user.ID
             };
         }

@@ -162,7 +162,7 @@ namespace Microsoft.SharePoint
         public SPDateTimeFieldFormatType DisplayFormat { get; set; }
     }
 
-    public sealed class SPFieldCollection : IEnumerable<SPField>
+    public sealed class SPFieldCollection
     {
         private readonly ListData list;
         internal SPFieldCollection(ListData list) { this.list = list; }
@@ -199,9 +199,6 @@ namespace Microsoft.SharePoint
             list.Fields.Add(field);
             return field.InternalName;
         }
-
-        public IEnumerator<SPField> GetEnumerator() { return list.Fields.Select(f => f.Copy(list)).ToList().GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public sealed class SPView
@@ -283,7 +280,7 @@ namespace Microsoft.SharePoint
                     return new Guid(value.ToString()) == new Guid(text);
                 case "User":
                 case "UserMulti":
-                    return ((List<int>)value).Select(id => item.ParentWeb.SiteUsers.FirstOrDefault(u => u.ID == id)).Any(u => u != null
+                    return ((List<int>)value).Select(id => item.Web.SiteUsers.FirstOrDefault(u => u.ID == id)).Any(u => u != null
                         && (string.Equals(u.LoginName, text, StringComparison.OrdinalIgnoreCase)
                             || string.Equals(u.Email, text, StringComparison.OrdinalIgnoreCase) || u.ID.ToString() == text));
                 default:

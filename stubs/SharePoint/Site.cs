@@ -236,8 +236,6 @@ namespace Microsoft.SharePoint
         private readonly SiteData site;
         internal SPUserCollection(SiteData site) { this.site = site; }
 
-        public int Count { get { return site.Users.Count; } }
-
         public SPUser this[string loginName]
         {
             get { return site.FindUser(loginName) ?? throw new SPException("User cannot be found: " + loginName); }
@@ -266,8 +264,6 @@ namespace Microsoft.SharePoint
     {
         private readonly SiteData site;
         internal SPGroupCollection(SiteData site) { this.site = site; }
-
-        public int Count { get { return site.Groups.Count; } }
 
         public SPGroup this[string name]
         {
@@ -327,7 +323,6 @@ namespace Microsoft.SharePoint
         internal SPRoleAssignmentCollection(List<SPRoleAssignment> assignments) { this.assignments = assignments; }
 
         public int Count { get { return assignments.Count; } }
-        public SPRoleAssignment this[int index] { get { return assignments[index]; } }
         public void Add(SPRoleAssignment roleAssignment) { assignments.Add(roleAssignment); }
         public void Remove(int index) { assignments.RemoveAt(index); }
         public IEnumerator<SPRoleAssignment> GetEnumerator() { return assignments.ToList().GetEnumerator(); }

@@ -13,8 +13,6 @@ namespace Microsoft.SharePoint.WebControls
     public class PickerEntity
     {
         public string Key { get; set; }
-        public string DisplayText { get; set; }
-        public bool IsResolved { get; set; }
         public Hashtable EntityData { get; } = new Hashtable();
     }
 
@@ -40,9 +38,8 @@ namespace Microsoft.SharePoint.WebControls
                     SPUser user;
                     try { user = SPContext.Current.Web.EnsureUser(account); }
                     catch (SPException) { continue; }
-                    PickerEntity entity = new PickerEntity { Key = user.LoginName, DisplayText = user.Name, IsResolved = true };
+                    PickerEntity entity = new PickerEntity { Key = user.LoginName };
                     entity.EntityData["SPUserID"] = user.ID;
-                    entity.EntityData["Email"] = user.Email;
                     entities.Add(entity);
                 }
                 return entities;
