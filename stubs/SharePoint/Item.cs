@@ -235,10 +235,9 @@ namespace Microsoft.SharePoint
         {
             Web = web;
             LookupId = id;
-            LookupValue = value;
         }
 
-        // Parses "id;#value".
+        // Reads the id of "id;#value".
         public SPFieldUserValue(SPWeb web, string fieldValue)
         {
             Web = web;
@@ -246,14 +245,11 @@ namespace Microsoft.SharePoint
                 return;
             string[] parts = fieldValue.Split(new[] { ";#" }, StringSplitOptions.None);
             LookupId = int.Parse(parts[0]);
-            LookupValue = parts.Length > 1 ? parts[1] : null;
         }
 
         internal SPWeb Web;
         public int LookupId { get; private set; }
-        public string LookupValue { get; private set; }
         public SPUser User { get { return Web.SiteUsers.FirstOrDefault(u => u.ID == LookupId); } }
-        public override string ToString() { return LookupId + ";#" + LookupValue; }
     }
 
     public class SPFieldUserValueCollection : List<SPFieldUserValue>
@@ -269,7 +265,5 @@ namespace Microsoft.SharePoint
             for (int i = 0; i + 1 < parts.Length; i += 2)
                 Add(new SPFieldUserValue(web, int.Parse(parts[i]), parts[i + 1]));
         }
-
-        public override string ToString() { return string.Join(";#", this.Select(v => v.ToString())); }
     }
 }
