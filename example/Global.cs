@@ -68,7 +68,8 @@ namespace ProjectsTask.Example
             }
         }
 
-        // The timer service: every minute, the jobs whose minute schedule is due run once per content database.
+        // The timer service: every minute, the jobs whose minute schedule is due run once per content database;
+        // a run that fails is logged (fastcgi.log) as the timer service records it in the job's history.
         private static void RunJobs(object state)
         {
             SPWebApplication app = (SPWebApplication)state;
@@ -78,7 +79,8 @@ namespace ProjectsTask.Example
                 SPMinuteSchedule schedule = job.Schedule as SPMinuteSchedule;
                 if (schedule != null && minute % Math.Max(schedule.Interval, 1) == 0)
                     foreach (SPContentDatabase db in app.ContentDatabases)
-                        job.Execute(db.Id);
+                        try { job.Execute(db.Id); }
+                        catch (Exception ex) { Console.Error.WriteLine("Timer job " + job.Name + " failed: " + ex); }
             }
         }
 

@@ -68,9 +68,9 @@ namespace ProjectsTask
             for (int i = 0; i <= peControl.ResolvedEntities.Count - 1; i++)
             {
                 PickerEntity user = (PickerEntity)peControl.ResolvedEntities[i];
-                // Every entity needs an SPUserID in EntityData. A missing ID becomes 0 through
-                // Convert.
-                fieldUsers.Add(new SPFieldUserValue(web, Convert.ToInt32(user.EntityData["SPUserID"]), user.Key));
+                // EnsureUser adds a person who is not yet a user of the site, so the value gets
+                // that user's real ID.
+                fieldUsers.Add(new SPFieldUserValue(web, web.EnsureUser(user.Key).ID, user.Key));
             }
             return fieldUsers;
         }

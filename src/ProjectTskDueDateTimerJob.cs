@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint;
@@ -28,27 +29,35 @@ namespace ProjectsTask
 
         public override void Execute(Guid contentDbId)
         {
-            try
+            // A site that fails is skipped so that the others still get their mails; the first
+            // failure is then thrown, so that the timer service records the run as failed.
+            Exception failure = null;
+            SPWebApplication webApplication = this.Parent as SPWebApplication;
+            SPContentDatabase contentDb = webApplication.ContentDatabases[contentDbId];
+            for (int webcount = 0; webcount < contentDb.Sites.Count; webcount++)
             {
-                SPWebApplication webApplication = this.Parent as SPWebApplication;
-                SPContentDatabase contentDb = webApplication.ContentDatabases[contentDbId];
-                for (int webcount = 0; webcount < contentDb.Sites.Count; webcount++)
+                try
                 {
-                    if (!string.IsNullOrEmpty(contentDb.Sites[webcount].ToString()))
+                    using (SPSite site = contentDb.Sites[webcount])
                     {
-                        if (ProjectListExists(contentDb.Sites[webcount].RootWeb.Site.Url.ToString()))
+                        if (!string.IsNullOrEmpty(site.ToString()))
                         {
-                            // Passes the root web's ToString() as the project title and the site
-                            // URL as the link for the author email.
-                            CheckTaskDueDate(contentDb.Sites[webcount].RootWeb.Lists["Allocated Tasks"], contentDb.Sites[webcount].RootWeb.Lists.Web.ToString(), contentDb.Sites[webcount].RootWeb.Site.Url.ToString());
+                            if (ProjectListExists(site.RootWeb.Site.Url.ToString()))
+                            {
+                                // Passes the root web's ToString() as the project title and the site
+                                // URL as the link for the author email.
+                                CheckTaskDueDate(site.RootWeb.Lists["Allocated Tasks"], site.RootWeb.Lists.Web.ToString(), site.RootWeb.Site.Url.ToString());
+                            }
                         }
                     }
                 }
+                catch (Exception ex)
+                {
+                    failure = failure ?? ex;
+                }
             }
-            catch
-            {
-
-            }
+            if (failure != null)
+                throw failure;
         }
         
         internal bool ProjectListExists(string projecturl)
@@ -67,7 +76,7 @@ namespace ProjectsTask
             SPListItemCollection objItemcoll;
             SPQuery query = new SPQuery();
             // Filters on the internal name of "% Complete". Only items not at 100 are considered.
-            query.Query = "<Query><Where><Neq><FieldRef Name='_x0025__x0020_Complete'/><Value Type='Number'>100</Value></Neq></Where></Query>";
+            query.Query = "<Where><Neq><FieldRef Name='_x0025__x0020_Complete'/><Value Type='Number'>100</Value></Neq></Where>";
             objItemcoll = objLists.GetItems(query);
             FindTheTask(objItemcoll, projectTitle, siteUrl);
         }
@@ -81,7 +90,8 @@ namespace ProjectsTask
             TaskDueDateEmail ms = new TaskDueDateEmail();
             foreach (SPListItem spLstItem in objItemcoll)
             {
-                if (!string.IsNullOrEmpty((spLstItem["Name"]).ToString()))
+                Name = string.Empty;
+                if (!string.IsNullOrEmpty(Convert.ToString(spLstItem["Name"])))
                 {
                     Name = (spLstItem["Name"]).ToString();
                 }
@@ -111,9 +121,9 @@ namespace ProjectsTask
             int result = 1;
             try
             {
-                // Round-trips the date through "d/M/yyyy" and splits on '/'. The current culture's
-                // date separator can change this and throw, in which case 1 is returned.
-                string[] dateArray = string.Format("{0:d/M/yyyy}", spLstItem["Review Deadline"]).ToString().Split('/');
+                // Round-trips the date through "d/M/yyyy" and splits on '/'. The invariant culture
+                // keeps '/' as the separator whatever the server's culture.
+                string[] dateArray = string.Format(CultureInfo.InvariantCulture, "{0:d/M/yyyy}", spLstItem["Review Deadline"]).ToString().Split('/');
                 int day = Convert.ToInt32(dateArray[0]);
                 int month = Convert.ToInt32(dateArray[1]);
                 int year = Convert.ToInt32(dateArray[2]);

@@ -25,8 +25,7 @@ namespace ProjectsTask
         /// <returns></returns>
         public bool SendMailToAuthor(string to, string from, string taskName, string projectName, string reviewDeadline, string siteUrl)
         {
-            // status is a field that is never reset to false, so after one success on an instance,
-            // later calls return true even when the send fails.
+            status = false;
             message = Msgbody(from, taskName, projectName, reviewDeadline);
             if (SendMail(to, from, "Task DueDate - Fabrikam User", message, siteUrl))
             {
@@ -47,8 +46,7 @@ namespace ProjectsTask
         /// <returns></returns>
         public bool SendMail(string to, string from, string subject, string message, string siteUrl)
         {
-            // Returns false only when SPUtility.SendEmail throws. Any other outcome counts as
-            // sent.
+            // Returns false when SPUtility.SendEmail throws or reports that the mail was not sent.
             bool sendMailStatus = true;
             using (SPSite site = new SPSite(siteUrl))
             {
@@ -59,7 +57,7 @@ namespace ProjectsTask
                     {
                         // The second argument, false, sends the message without HTML encoding. The
                         // body from Msgbody is HTML.
-                        SPUtility.SendEmail(web, chk, false, to, subject, message);
+                        sendMailStatus = SPUtility.SendEmail(web, chk, false, to, subject, message);
                     }
                     catch
                     {
@@ -83,12 +81,11 @@ namespace ProjectsTask
             message = message + @"<style type=""text/css""> .tr1 {width: 100px; height:auto; } .tr2 {width: 250px; height:auto; }</style></head>";
             message = message + @"<body><table width= ""100%"" cellpadding=""2"" cellspacing=""2"" style=""font-family:Tahoma; font-size:80%;"">";
             message = message + @"<tr><td class=""tr1"">&nbsp;</td><td>&nbsp;</td></tr> ";
-            // Values are inserted as they are, without HTML encoding, so markup in a task or
-            // project name becomes part of the mail body.
-            message = message + @"<tr><td class=""tr1"">Task Name </td><td>" + taskName + "</td></tr>";
-            message = message + @"<tr><td class=""tr1"">Project Name </td><td>" + projectName + "</td></tr>";
-            message = message + @"<tr><td class=""tr1"">Sender</td><td>" + from + "</td></tr>";
-            message = message + @"<tr> <td class=""tr1"">Due Date</td><td>" + ReviewDeadline + "</td> </tr>";
+            // Values are HTML-encoded, because the body is sent as HTML.
+            message = message + @"<tr><td class=""tr1"">Task Name </td><td>" + System.Web.HttpUtility.HtmlEncode(taskName) + "</td></tr>";
+            message = message + @"<tr><td class=""tr1"">Project Name </td><td>" + System.Web.HttpUtility.HtmlEncode(projectName) + "</td></tr>";
+            message = message + @"<tr><td class=""tr1"">Sender</td><td>" + System.Web.HttpUtility.HtmlEncode(from) + "</td></tr>";
+            message = message + @"<tr> <td class=""tr1"">Due Date</td><td>" + System.Web.HttpUtility.HtmlEncode(ReviewDeadline) + "</td> </tr>";
             message = message + @"<tr> <td class=""tr1""></td><td>&nbsp;&nbsp;&nbsp; </td></tr>";
             message = message + @"</tr></table></body></html>";
 

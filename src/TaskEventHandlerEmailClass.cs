@@ -7,10 +7,6 @@ namespace ProjectsTask
 {
     class TaskEventHandlerEmailClass
     {
-        /// <summary>
-        /// Fields keep their values between calls on the same instance. Once status is true it
-        /// stays true.
-        /// </summary>
         bool status = false;
         string message = string.Empty;
         /// <summary>
@@ -19,6 +15,7 @@ namespace ProjectsTask
         /// </summary>
         public bool SendMailToRevewerAndEditor(string strCurrentUser, string name, string title, string comments, string reviewDeadline, string Url, string[] AllVieweUser)
         {
+            status = false;
             message = Msgbody(strCurrentUser, name, title, comments, reviewDeadline, Url);
             if (SendMail(AllVieweUser, strCurrentUser, "Notification Mail To Review RIC Document", message))
                 status = true;
@@ -30,25 +27,28 @@ namespace ProjectsTask
             try
             {
 
-                MailMessage msgEmail = new MailMessage();
-                msgEmail.From = new MailAddress(from.ToString());
-                foreach (string toss in to)
+                using (MailMessage msgEmail = new MailMessage())
                 {
-                    // Empty recipients are skipped, but a malformed address throws and the whole
-                    // send is reported as false.
-                    if (toss != "")
-                        msgEmail.To.Add(new MailAddress(toss));
+                    msgEmail.From = new MailAddress(from.ToString());
+                    foreach (string toss in to)
+                    {
+                        // Empty recipients are skipped, but a malformed address throws and the whole
+                        // send is reported as false.
+                        if (toss != "")
+                            msgEmail.To.Add(new MailAddress(toss));
 
+                    }
+
+                    msgEmail.Subject = subject;
+                    msgEmail.Body = message;
+                    msgEmail.IsBodyHtml = true;
+                    // The SMTP host and port come from configuration (mailSettings), since none are
+                    // set here.
+                    using (SmtpClient smtpClient = new SmtpClient())
+                    {
+                        smtpClient.Send(msgEmail);
+                    }
                 }
-
-                msgEmail.Subject = subject;
-                msgEmail.Body = message;
-                msgEmail.IsBodyHtml = true;
-                // The SMTP host and port come from configuration (mailSettings), since none are
-                // set here.
-                SmtpClient smtpClient = new SmtpClient();
-
-                smtpClient.Send(msgEmail);
             }
             catch
             {

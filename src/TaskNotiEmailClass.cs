@@ -4,10 +4,6 @@ using Microsoft.SharePoint;
 using System.Net.Mail;
 namespace ProjectsTask
 {
-    /// <summary>
-    /// The status field is never reset, so once SendMailToAuthor succeeds on an instance, later
-    /// calls on it still return true even if they fail.
-    /// </summary>
     class TaskNotiEmailClass
     {
 
@@ -22,7 +18,7 @@ namespace ProjectsTask
         /// </summary>
         public bool SendMailToAuthor(string to, string from, string taskName, string projectName,string reviewDeadline)
         {
-            
+            status = false;
             message = Msgbody(from, taskName, projectName, reviewDeadline);
             if (SendMail(to, from, "Task Completed - Fabrikam User", message))
             {
@@ -40,14 +36,16 @@ namespace ProjectsTask
             bool status = true;
             try
             {
-                MailMessage objMail = new MailMessage();
-                objMail.From = new MailAddress(from.ToString());
-                objMail.To.Add(new MailAddress(to));
-                objMail.Subject = subject;
-                objMail.Body = message;
-                objMail.IsBodyHtml = true;
-                SmtpClient client = new SmtpClient();
-                client.Send(objMail);
+                using (MailMessage objMail = new MailMessage())
+                using (SmtpClient client = new SmtpClient())
+                {
+                    objMail.From = new MailAddress(from.ToString());
+                    objMail.To.Add(new MailAddress(to));
+                    objMail.Subject = subject;
+                    objMail.Body = message;
+                    objMail.IsBodyHtml = true;
+                    client.Send(objMail);
+                }
             }
             catch (Exception ex)
             {

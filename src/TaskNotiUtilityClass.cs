@@ -131,7 +131,7 @@ namespace ProjectsTask
 
         /// <summary>
         /// Collects distinct email-like tokens from a user field value. Forms-login values are
-        /// split on ',' and '|'; other values are split on ',', '#' and ';'. Order of first
+        /// split on ',', '|' and ';'; other values are split on ',', '#' and ';'. Order of first
         /// appearance is kept, and tokens without "@" are dropped.
         /// </summary>
         internal List<string> FindRevEditLoginName(string AuthorName)
@@ -140,7 +140,7 @@ namespace ProjectsTask
             bool status;
             if (AuthorName.ToString().Contains("f|sqlmember|"))
             {
-                string[] strArr = AuthorName.ToString().Split(',', '|');
+                string[] strArr = AuthorName.ToString().Split(',', '|', ';');
                 foreach (string value in strArr)
                 {
                     if (value.Contains("@"))
@@ -218,23 +218,27 @@ namespace ProjectsTask
             bool IsTrue = false; //([true means completed task and ur loginname is in completed task list no need to send mail])
             try
             {
-                SPSite site = new SPSite(MakeProjectUrl());
-                SPWeb web = site.OpenWeb();
-                // ProjectListExists opens Projecturl, which MakeProjectUrl has just rewritten, so
-                // both checks look at the same web.
-                if (ProjectListExists(CheckedListName))
+                using (SPSite site = new SPSite(MakeProjectUrl()))
                 {
-                    SPList splst = web.Lists[CheckedListName];
-                    SPListItemCollection objItemcoll;
-                    SPQuery query = new SPQuery();
-                    query.Query = "<Query><Where><And><Eq><FieldRef Name='TaskID' /><Value Type='Number'>" + SecurityElement.Escape(taskID) + "</Value></Eq><Eq><FieldRef Name='UserName' /><Value Type='Text'>" + SecurityElement.Escape(LoginName) + "</Value></Eq></And></Where></Query>";
-                    objItemcoll = splst.GetItems(query);
-                    foreach (SPListItem listitem in objItemcoll)
+                    using (SPWeb web = site.OpenWeb())
                     {
-                        // Repeats the CAML filter in code, so a match counts only when both values
-                        // compare exactly as strings.
-                        if (listitem["TaskID"].ToString() == taskID && listitem["UserName"].ToString()==LoginName)
-                            IsTrue = true;//this task has previously been completed so no need to send mail
+                        // ProjectListExists opens Projecturl, which MakeProjectUrl has just rewritten, so
+                        // both checks look at the same web.
+                        if (ProjectListExists(CheckedListName))
+                        {
+                            SPList splst = web.Lists[CheckedListName];
+                            SPListItemCollection objItemcoll;
+                            SPQuery query = new SPQuery();
+                            query.Query = "<Where><And><Eq><FieldRef Name='TaskID' /><Value Type='Number'>" + SecurityElement.Escape(taskID) + "</Value></Eq><Eq><FieldRef Name='UserName' /><Value Type='Text'>" + SecurityElement.Escape(LoginName) + "</Value></Eq></And></Where>";
+                            objItemcoll = splst.GetItems(query);
+                            foreach (SPListItem listitem in objItemcoll)
+                            {
+                                // Repeats the CAML filter in code, so a match counts only when both values
+                                // compare exactly as strings.
+                                if (listitem["TaskID"].ToString() == taskID && listitem["UserName"].ToString()==LoginName)
+                                    IsTrue = true;//this task has previously been completed so no need to send mail
+                            }
+                        }
                     }
                 }
             }
@@ -246,27 +250,24 @@ namespace ProjectsTask
 
         /// <summary>
         /// Adds one completion row per call with no duplicate check. Calling it twice for the same
-        /// task and user stores two rows.
+        /// task and user stores two rows. A failure is thrown to the caller.
         /// </summary>
         internal void SaveCheckedData(string ID)
         {
-            try
+            using (SPSite site = new SPSite(MakeProjectUrl()))
             {
-                SPSite site = new SPSite(MakeProjectUrl());
-                SPWeb web = site.OpenWeb();
-                web.AllowUnsafeUpdates = true;
-                if (ProjectListExists(CheckedListName))
+                using (SPWeb web = site.OpenWeb())
                 {
-                    SPList splst = web.Lists[CheckedListName];
-                    SPListItem iteminfo = splst.Items.Add();
-                    iteminfo["TaskID"] = ID;
-                    iteminfo["UserName"] = LoginName.ToString();
-                    iteminfo.Update();
+                    web.AllowUnsafeUpdates = true;
+                    if (ProjectListExists(CheckedListName))
+                    {
+                        SPList splst = web.Lists[CheckedListName];
+                        SPListItem iteminfo = splst.Items.Add();
+                        iteminfo["TaskID"] = ID;
+                        iteminfo["UserName"] = LoginName.ToString();
+                        iteminfo.Update();
+                    }
                 }
-            }
-            catch
-            {
-
             }
         }
 

@@ -53,5 +53,16 @@ namespace ProjectsTask.Tests
             Assert.Contains("carol@fabrikam.com", alice.Page);
             Assert.DoesNotContain(TestFarm.Mails("carol@fabrikam.com"), m => m.Body.Contains("Budget.xlsx"));
         }
+
+        [Fact]
+        public void AContributorSavesInALibraryThatHasNoPercentColumnYet()
+        {
+            Browser carol = Browser.SignIn("carol@fabrikam.com");
+            carol.Get(carol.AllocateLink("", "Requirements.docx"));
+            carol.Post("peReviewers=bob@fabrikam.com", "txtPerComplete=100", Save, "imbSubmit.y=1");
+
+            Assert.Contains("Allocation details have been saved successfully.", carol.Page);
+            Assert.Contains("<td>Requirements.docx</td><td>100</td>", carol.Get("/Documents/Forms/AllItems.aspx"));
+        }
     }
 }

@@ -10,10 +10,24 @@ namespace ProjectsTask.Tests
     internal sealed class Browser
     {
         private static readonly Uri Site = new Uri("http://localhost:8080");
-        private readonly HttpClient client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+        private readonly CookieContainer cookies = new CookieContainer();
+        private readonly HttpClient client;
 
         internal string Page { get; private set; }
         private Uri url;
+
+        private Browser()
+        {
+            client = new HttpClient(new HttpClientHandler { CookieContainer = cookies });
+        }
+
+        // As when the server's session has expired: the session cookie is gone, the sign-in stays.
+        internal void DropSession()
+        {
+            foreach (Cookie cookie in cookies.GetCookies(Site))
+                if (cookie.Name == "ASP.NET_SessionId")
+                    cookie.Expired = true;
+        }
 
         internal static Browser SignIn(string email)
         {

@@ -32,37 +32,31 @@ namespace ProjectsTask.Tests
         {
             SPSite site = TestFarm.NewProject("Proj", TestFarm.AddPerson("Owner"));
             int members = site.RootWeb.SiteGroups["Proj Members"].ID;
-            TestFarm.Request(site.Url);
-            try
-            {
-                new ProjectTaskEventHandlerEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = site.RootWeb } });
+            // As from a script: no request, so no SPContext.
+            TestFarm.Request(null);
+            new ProjectTaskEventHandlerEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = site.RootWeb } });
 
-                SPList allocated = site.RootWeb.Lists["Allocated Tasks"];
-                foreach (string column in new[] { "LibID", "LibName", "DocumentID", "Name", "Review Deadline", "Comments", "% Complete", "Document Author" })
-                    Assert.True(allocated.Fields.ContainsField(column), column);
-                Assert.Equal("_x0025__x0020_Complete", allocated.Fields["% Complete"].InternalName);
-                foreach (string column in new[] { "Reviewers", "Editors" })
-                {
-                    SPFieldUser users = (SPFieldUser)allocated.Fields[column];
-                    Assert.True(users.AllowMultipleValues);
-                    Assert.Equal("EMail", users.LookupField);
-                    Assert.Equal(members, users.SelectionGroup);
-                }
-                Assert.Equal("EMail", ((SPFieldUser)allocated.Fields["Created By"]).LookupField);
-                SPList completed = site.RootWeb.Lists["Completed Tasks"];
-                Assert.True(completed.Fields.ContainsField("TaskID") && completed.Fields.ContainsField("UserName"));
-
-                SPFieldUser reviewers = (SPFieldUser)allocated.Fields["Reviewers"];
-                reviewers.LookupField = null;
-                reviewers.Update();
-                new ProjectTaskEventHandlerEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = site.RootWeb } });
-                Assert.Null(((SPFieldUser)site.RootWeb.Lists["Allocated Tasks"].Fields["Reviewers"]).LookupField);
-                Assert.Equal(2, site.RootWeb.Lists.Count);
-            }
-            finally
+            SPList allocated = site.RootWeb.Lists["Allocated Tasks"];
+            foreach (string column in new[] { "LibID", "LibName", "DocumentID", "Name", "Review Deadline", "Comments", "% Complete", "Document Author" })
+                Assert.True(allocated.Fields.ContainsField(column), column);
+            Assert.Equal("_x0025__x0020_Complete", allocated.Fields["% Complete"].InternalName);
+            foreach (string column in new[] { "Reviewers", "Editors" })
             {
-                TestFarm.Request(null);
+                SPFieldUser users = (SPFieldUser)allocated.Fields[column];
+                Assert.True(users.AllowMultipleValues);
+                Assert.Equal("EMail", users.LookupField);
+                Assert.Equal(members, users.SelectionGroup);
             }
+            Assert.Equal("EMail", ((SPFieldUser)allocated.Fields["Created By"]).LookupField);
+            SPList completed = site.RootWeb.Lists["Completed Tasks"];
+            Assert.True(completed.Fields.ContainsField("TaskID") && completed.Fields.ContainsField("UserName"));
+
+            SPFieldUser reviewers = (SPFieldUser)allocated.Fields["Reviewers"];
+            reviewers.LookupField = null;
+            reviewers.Update();
+            new ProjectTaskEventHandlerEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = site.RootWeb } });
+            Assert.Null(((SPFieldUser)site.RootWeb.Lists["Allocated Tasks"].Fields["Reviewers"]).LookupField);
+            Assert.Equal(2, site.RootWeb.Lists.Count);
         }
     }
 }

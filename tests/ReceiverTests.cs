@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using ProjectsTask.Features.ProjectTaskEventHandler;
 using Xunit;
 
@@ -72,6 +73,43 @@ namespace ProjectsTask.Tests
 
             web.Lists["Allocated Tasks"].Delete();
             Assert.DoesNotContain(web.Lists, l => l.Title == "Completed Tasks");
+        }
+
+        [Fact]
+        public void AllocatedTasksCanBeDeletedWhenCompletedTasksIsAlreadyGone()
+        {
+            web.Lists["Completed Tasks"].Delete();
+            web.Lists["Allocated Tasks"].Delete();
+
+            Assert.Empty(web.Lists);
+        }
+
+        [Fact]
+        public void EveryChosenEditorAndTheDocumentsOwnAuthorGetContribute()
+        {
+            string mark = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string writer = "i:0#.f|sqlmember|ann" + mark + "@fabrikam.com";
+            SPFarm.Local.AddPerson(writer + ".au", "Ann Abroad", "ann" + mark + "@fabrikam.com.au");
+            SPFarm.Local.AddPerson(writer, "Ann Writer", "ann" + mark + "@fabrikam.com");
+            web.EnsureUser(writer + ".au");
+            SPList library = Library("Documents");
+            PermissionColumns(library);
+            SPFieldUser editors = (SPFieldUser)library.Fields["Editors"];
+            editors.LookupField = "EMail";
+            editors.Update();
+            TestFarm.SignIn(writer);
+            SPListItem written = new SPSite(web.Url).RootWeb.Lists["Documents"].Items.Add();
+            written["Name"] = "a.docx";
+            written.Update();
+            TestFarm.SignIn(author);
+            string first = TestFarm.AddPerson("2nd"), second = TestFarm.AddPerson("Editor");
+
+            SPListItem document = library.GetItemById(1);
+            document["Editors"] = new SPFieldUserValueCollection { new SPFieldUserValue(web, web.EnsureUser(first).ID, first), new SPFieldUserValue(web, web.EnsureUser(second).ID, second) };
+            document.Update();
+
+            Assert.Equal(new[] { first + " Contribute", second + " Contribute", writer + " Contribute" },
+                library.GetItemById(1).RoleAssignments.Select(r => ((SPUser)r.Member).LoginName + " " + r.RoleDefinitionBindings.Single().Name));
         }
 
         [Fact]

@@ -47,6 +47,10 @@ namespace ProjectsTask.Tests
             Assert.Single(TestFarm.Mails("alice@fabrikam.com").Where(completed));
 
             Assert.Single(Rows(bob.Get("/SitePages/Home.aspx"), "Requirements.docx", "Project Two"));
+            string second = Regex.Match(Rows(bob.Get(Review), "Requirements.docx", "Project Two").Single(), "name=\"([^\"]*chkCompleted)\"").Groups[1].Value;
+            bob.DropSession();
+            bob.Post("__EVENTTARGET=" + second, second + "=on");
+            Assert.Contains("The task could not be completed. Please try again later.", bob.Page);
             Assert.Contains("There are no documents submitted for your review.", Browser.SignIn("dave@fabrikam.com").Get(Review));
         }
 

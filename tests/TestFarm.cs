@@ -25,9 +25,10 @@ namespace ProjectsTask.Tests
             return SPFarm.Local.AddWebApplication("http://farm" + Interlocked.Increment(ref count) + ".test");
         }
 
-        // A project site with its owner and a "... Members" group.
+        // A project site with its owner, signed in, and a "... Members" group.
         internal static SPSite NewProject(string title, string ownerLogin)
         {
+            SignIn(ownerLogin);
             SPSite site = NewWebApplication().Sites.Add("/sites/" + title.ToLowerInvariant(), title, ownerLogin);
             SPUser owner = site.RootWeb.EnsureUser(ownerLogin);
             site.RootWeb.SiteGroups.Add(title + " Members", owner, owner, "");

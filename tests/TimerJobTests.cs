@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using ProjectsTask.Features.Feature;
@@ -22,7 +24,7 @@ namespace ProjectsTask.Tests
 
             TestFarm.SignIn(author);
             SPList tasks = new SPSite(site.Url).RootWeb.Lists["Allocated Tasks"];
-            AddTask(tasks, "DueToday.docx", DateTime.Today, "50");
+            AddTask(tasks, "R&D DueToday.docx", DateTime.Today, "50");
             AddTask(tasks, "DueTomorrow.docx", DateTime.Today.AddDays(1), "50");
             AddTask(tasks, "DoneToday.docx", DateTime.Today, "100");
 
@@ -32,7 +34,40 @@ namespace ProjectsTask.Tests
 
             TestFarm.Mail mail = TestFarm.Mails(TestFarm.Email(author)).Single();
             Assert.Equal("Task DueDate - Fabrikam User", mail.Subject);
-            Assert.Contains("DueToday.docx", mail.Body);
+            Assert.Contains("R&amp;D DueToday.docx", mail.Body);
+        }
+
+        [Fact]
+        public void AFailingSiteDoesNotStopTheRunAndTodayIsFoundInAnyCulture()
+        {
+            string author = TestFarm.AddPerson("Author");
+            // An older "Allocated Tasks" without the % Complete column, whose query fails.
+            SPSite broken = TestFarm.NewProject("Old", author);
+            broken.RootWeb.Lists.Add("Allocated Tasks", "", SPListTemplateType.GenericList);
+            broken.RootWeb.Lists["Allocated Tasks"].Items.Add().Update();
+            SPSite site = broken.WebApplication.Sites.Add("/sites/proj", "Proj", author);
+            TestFarm.Request(site.Url);
+            new ProjectTaskEventHandlerEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = site.RootWeb } });
+            TestFarm.Request(null);
+            new FeatureEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = site } });
+            SPList tasks = site.RootWeb.Lists["Allocated Tasks"];
+            AddTask(tasks, null, DateTime.Today, "50");
+            AddTask(tasks, "Spec.docx", DateTime.Today, "50");
+
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                SPContentDatabase db = site.WebApplication.ContentDatabases.Single();
+                Assert.Throws<SPException>(() => site.WebApplication.JobDefinitions.Single().Execute(db.Id));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal(2, TestFarm.Mails(TestFarm.Email(author)).Count);
+            Assert.Single(TestFarm.Mails(TestFarm.Email(author)), m => m.Body.Contains("Spec.docx"));
         }
 
         private static void AddTask(SPList tasks, string name, DateTime deadline, string complete)

@@ -46,7 +46,7 @@ namespace ProjectsTask.Documents_Submitted_For_Review
                 objUtility.LoginName = objUtility.FindLoginUser();
                 // Cached in session so that the checkbox handler can read the login name on a
                 // later postback without looping over the projects again. If the session is lost,
-                // that handler throws, and the empty catch swallows the error.
+                // that handler throws, and the user is told that the task could not be completed.
                 Session["currLoginUser"] = objUtility.LoginName;
                 using (SPSite site = new SPSite(objUtility.Projecturl))
                 {
@@ -62,11 +62,11 @@ namespace ProjectsTask.Documents_Submitted_For_Review
                             // the editors and the task is not yet at 100 percent. The login name
                             // is XML-escaped so that characters such as & or < cannot break the
                             // CAML.
-                            qGuidelines.Query = @"<Query><Where><And><Or><Eq><FieldRef Name='Reviewers' /><Value Type='UserMulti'>"
+                            qGuidelines.Query = @"<Where><And><Or><Eq><FieldRef Name='Reviewers' /><Value Type='UserMulti'>"
                             + System.Security.SecurityElement.Escape(web.CurrentUser.LoginName)
                             + @"</Value></Eq><Contains><FieldRef Name='Editors' /><Value Type='UserMulti'>"
                             + System.Security.SecurityElement.Escape(web.CurrentUser.LoginName)
-                            + @"</Value></Contains></Or><Neq><FieldRef Name='_x0025__x0020_Complete' /><Value Type='Number'>100</Value></Neq></And></Where></Query>";
+                            + @"</Value></Contains></Or><Neq><FieldRef Name='_x0025__x0020_Complete' /><Value Type='Number'>100</Value></Neq></And></Where>";
 
                             SPListItemCollection guidelinesCollection = lstGuidelinePoints.GetItems(qGuidelines);
                             // Rows from every project are appended to the same table, so the grid
@@ -101,8 +101,7 @@ namespace ProjectsTask.Documents_Submitted_For_Review
             }
             else
             {
-                // divTaskChkb is left as it was, so on a rebind that finds nothing the checkbox
-                // panel can still be visible from an earlier bind.
+                divTaskChkb.Visible = false;
                 divNoRec.Visible = true;
             }
 
@@ -176,10 +175,15 @@ namespace ProjectsTask.Documents_Submitted_For_Review
                             TaskNotoficationBind();
                             LoadScript();
                         }
+                        else
+                            LoadFailureScript();
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                LoadFailureScript();
+            }
         }
 
         /// <summary>
@@ -188,6 +192,14 @@ namespace ProjectsTask.Documents_Submitted_For_Review
         private void LoadScript()
         {
             ScriptManager.RegisterStartupScript(this.TaskGridUpdtPnl, typeof(string), "alertScript", "alert('Thank you for completing the assigned task.');", true);
+        }
+
+        /// <summary>
+        /// To tell the user that the mail or the save failed, so the task was not completed.
+        /// </summary>
+        private void LoadFailureScript()
+        {
+            ScriptManager.RegisterStartupScript(this.TaskGridUpdtPnl, typeof(string), "alertScript", "alert('The task could not be completed. Please try again later.');", true);
         }
     }
 }

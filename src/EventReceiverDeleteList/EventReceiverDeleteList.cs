@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Permissions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Security;
@@ -37,9 +38,8 @@ namespace ProjectsTask.EventReceiverDeleteList
         /// <param name="properties"></param>
         public void FindDeletedLib(SPListEventProperties properties)
         {
-            // Only the exact title "Allocated Tasks" triggers deletion of "Completed Tasks". This
-            // method has no try/catch, so if "Completed Tasks" is missing, the exception comes out
-            // of ListDeleting.
+            // Only the exact title "Allocated Tasks" triggers deletion of "Completed Tasks", and
+            // only when that list is still there.
             if (properties.ListTitle == "Allocated Tasks")
             {
                 using (SPSite sitecol = new SPSite(properties.Web.Url))
@@ -47,8 +47,11 @@ namespace ProjectsTask.EventReceiverDeleteList
                     using (SPWeb web = sitecol.OpenWeb())
                     {
                         web.AllowUnsafeUpdates = true;
-                        SPList taskCompleteLst = web.Lists["Completed Tasks"];
-                        taskCompleteLst.Delete();
+                        if (web.Lists.Cast<SPList>().Any(list => string.Equals(list.Title, "Completed Tasks")))
+                        {
+                            SPList taskCompleteLst = web.Lists["Completed Tasks"];
+                            taskCompleteLst.Delete();
+                        }
                     }
                 }
             }

@@ -198,8 +198,7 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                         try
                         {
                             // Reads the values stored on the file, not the event's
-                            // AfterProperties. A parse failure on one ID aborts the rest of this
-                            // list but not the reviewers or author blocks.
+                            // AfterProperties.
                             if (listItem.File.Properties["Editors"].ToString() != "")
                             {
                                 foreach (String approvalGroup in getUserIDsFromPeopleColumn(listItem.File.Properties["Editors"].ToString()))
@@ -221,10 +220,10 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                                         }
                                     }
 
-                                    if (!IsGroup)
+                                    // An ID that is no longer a user of the web is skipped, so the
+                                    // remaining editors still get their grant.
+                                    if (!IsGroup && allUser.Cast<SPUser>().Any(u => u.ID == nGroupUsers))
                                     {
-                                        // The ID must belong to a user known to the web, otherwise
-                                        // GetByID throws and the remaining editors are skipped.
                                         SPUser AuthorUser = allUser.GetByID(nGroupUsers);
 
                                         SPRoleAssignment newRoleAssignment = new SPRoleAssignment(AuthorUser);
@@ -268,7 +267,7 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                                         }
                                     }
 
-                                    if (!IsGroup)
+                                    if (!IsGroup && allUser.Cast<SPUser>().Any(u => u.ID == nGroupUsers))
                                     {
                                         SPUser AuthorUser = allUser.GetByID(nGroupUsers);
 
@@ -344,11 +343,10 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                         // Parses the AllUsers XML. Each child of Users carries LoginName and ID
                         // attributes.
                         XDocument xmlDoc = XDocument.Parse(web.AllUsers.Xml.ToString());
-                        // Matches by substring, not equality, so a login name contained in another
-                        // user's login name can match several users; only the first match is used.
-                        // No match makes element[0] throw.
+                        // Matches the whole login name, ignoring case as SharePoint does. No match
+                        // makes element[0] throw.
                         var element = (from doc in xmlDoc.Elements("Users").Elements()
-                                       where ((string)doc.Attribute("LoginName")).Contains(authortLoginName)
+                                       where string.Equals((string)doc.Attribute("LoginName"), authortLoginName, StringComparison.OrdinalIgnoreCase)
                                        select (string)doc.Attribute("ID")).ToList();
 
                         userId = element[0].ToString();
@@ -378,9 +376,10 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
 
             foreach (string user in allUsers)
             {
-                //Check for if it is users or group
+                // The value alternates "id;#name": only the segments that are whole numbers are IDs,
+                // whatever character a name begins with.
 
-                if (!Regex.IsMatch(user.Substring(1, 1), @"^[A-Za-z]$"))
+                if (Regex.IsMatch(user.Substring(1), @"^[0-9]+$"))
                 {
                     allUsersWithoutDetails += user.Substring(1) + ";";
                 }

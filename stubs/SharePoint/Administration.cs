@@ -106,7 +106,7 @@ namespace Microsoft.SharePoint.Administration
         public SPSite Add(string siteUrl, string title, string ownerLogin)
         {
             string url = siteUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? siteUrl : db.WebApplication.Url + siteUrl;
-            SiteData site = new SiteData(db, url.TrimEnd('/'), title);
+            SiteData site = new SiteData(db, url.TrimEnd('/'), title) { Owner = ownerLogin };
             db.SiteList.Add(site);
             SPSite result = new SPSite(site);
             if (ownerLogin != null)
@@ -181,5 +181,6 @@ namespace Microsoft.SharePoint
     public class SPException : Exception
     {
         public SPException(string message) : base(message) { }
+        public SPException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

@@ -92,7 +92,7 @@ namespace Microsoft.SharePoint
         public string Title { get { return Data.Title; } }
         public SPListTemplateType BaseTemplate { get { return Data.Template; } }
         public bool OnQuickLaunch { get; set; }
-        public SPFieldCollection Fields { get { return new SPFieldCollection(Data); } }
+        public SPFieldCollection Fields { get { return new SPFieldCollection(Data, ParentWeb.Site); } }
         public SPListItemCollection Items { get { return new SPListItemCollection(this, Data.Items); } }
         public SPView DefaultView { get { return new SPView(Data); } }
         public SPRoleAssignmentCollection RoleAssignments { get { return new SPRoleAssignmentCollection(Data.Roles); } }
@@ -165,7 +165,8 @@ namespace Microsoft.SharePoint
     public sealed class SPFieldCollection
     {
         private readonly ListData list;
-        internal SPFieldCollection(ListData list) { this.list = list; }
+        private readonly SPSite site;
+        internal SPFieldCollection(ListData list, SPSite site) { this.list = list; this.site = site; }
 
         internal SPField Find(string name)
         {
@@ -186,8 +187,12 @@ namespace Microsoft.SharePoint
         public bool ContainsField(string name) { return Find(name) != null; }
 
         // The internal name is the display name encoded as SharePoint does ("% Complete" -> _x0025__x0020_Complete).
+        // Managing columns needs the Manage Lists right: the site collection's owner, or the system
+        // account through a site opened under elevation.
         public string Add(string displayName, SPFieldType type, bool required)
         {
+            if (site.UserName != SPWeb.SystemAccount && !string.Equals(site.UserName, site.Data.Owner, StringComparison.OrdinalIgnoreCase))
+                throw new UnauthorizedAccessException("Access denied: " + site.UserName + " may not manage the columns of " + list.Title + ".");
             if (ContainsField(displayName))
                 throw new SPException("A column named " + displayName + " already exists.");
             SPField field = type == SPFieldType.User ? new SPFieldUser()
@@ -232,12 +237,13 @@ namespace Microsoft.SharePoint
         public string Query { get; set; }
     }
 
-    // Evaluates the first <Where> of a CAML query: And, Or, Eq, Neq, Contains.
+    // Evaluates the <Where> of a CAML query: And, Or, Eq, Neq, Contains. As in SharePoint, the query is
+    // the inner XML of <Query>: a <Where> that is not at its top (inside a <Query> tag) filters nothing.
     internal static class Caml
     {
         internal static XElement Where(string query)
         {
-            return string.IsNullOrEmpty(query) ? null : XElement.Parse("<Root>" + query + "</Root>").Descendants("Where").FirstOrDefault();
+            return string.IsNullOrEmpty(query) ? null : XElement.Parse("<Root>" + query + "</Root>").Elements("Where").FirstOrDefault();
         }
 
         internal static bool Matches(XElement where, SPListItem item)

@@ -22,6 +22,7 @@ namespace Microsoft.SharePoint
         internal readonly List<SPUser> Users = new List<SPUser>();
         internal readonly List<SPGroup> Groups = new List<SPGroup>();
         internal int NextPrincipalId = 1;
+        internal string Owner;
 
         internal SiteData(SPContentDatabase db, string url, string title)
         {

@@ -48,13 +48,13 @@ namespace ProjectsTask.Features.Feature
                 schedule.EndSecond = 59;
                 schedule.Interval = 10;                
                 myJob.Schedule = schedule;
-                // Any failure is swallowed, so activation can succeed with no job scheduled.
                 myJob.Update();
 
             }
-            catch
+            catch (Exception ex)
             {
-
+                // Activation fails with the cause, rather than succeeding with no job scheduled.
+                throw new SPException("The due-date timer job could not be scheduled: " + ex.Message, ex);
             }
         }
 

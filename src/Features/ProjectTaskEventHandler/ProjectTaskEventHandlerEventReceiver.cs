@@ -29,8 +29,10 @@ namespace ProjectsTask.Features.ProjectTaskEventHandler
             // other from being attempted.
             try
             {
-                CreateAllocationTasksList();
-                CreateCompletedTasksList();
+                // A web feature's parent is the web it is activated on, with or without a request.
+                SPWeb parentWeb = (SPWeb)properties.Feature.Parent;
+                CreateAllocationTasksList(parentWeb.Url);
+                CreateCompletedTasksList(parentWeb.Url);
             }
             catch { }
         }
@@ -39,19 +41,17 @@ namespace ProjectsTask.Features.ProjectTaskEventHandler
         /// Runs only when no list titled exactly "Allocated Tasks" exists, so a list that already
         /// exists keeps its current columns.
         /// </summary>
-        private void CreateAllocationTasksList()
+        private void CreateAllocationTasksList(string webUrl)
         {
             try
             {
-                using (SPSite newSite = new SPSite(SPContext.Current.Web.Url))
+                using (SPSite newSite = new SPSite(webUrl))
                 {
                     using (SPWeb newWeb = newSite.OpenWeb())
                     {
                         //check list exists or not.
                         if (!newWeb.Lists.Cast<SPList>().Any(list => string.Equals(list.Title, "Allocated Tasks")))
                         {
-                            // Both lists are opened against SPContext.Current.Web, so activation
-                            // needs a current HTTP context.
                             newWeb.AllowUnsafeUpdates = true;
                             newWeb.Lists.Add("Allocated Tasks", "Document Libraries Allocation Details", SPListTemplateType.GenericList);
                             SPList lstTask = newWeb.Lists["Allocated Tasks"];
@@ -174,11 +174,11 @@ namespace ProjectsTask.Features.ProjectTaskEventHandler
             catch { }
         }
 
-        private void CreateCompletedTasksList()
+        private void CreateCompletedTasksList(string webUrl)
         {
             try
             {
-                using (SPSite newSite = new SPSite(SPContext.Current.Web.Url))
+                using (SPSite newSite = new SPSite(webUrl))
                 {
                     using (SPWeb newWeb = newSite.OpenWeb())
                     {

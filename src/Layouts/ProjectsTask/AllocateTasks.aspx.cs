@@ -201,9 +201,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                 SPListItem item = items[listIndex];
                                 item["LibID"] = id;
                                 item["LibName"] = this.ViewState["ListName"].ToString();
-                                // Convert.ToInt16 throws OverflowException for item ids above
-                                // 32767, and the save then fails with the error message.
-                                item["DocumentID"] = Convert.ToInt16(this.ViewState["DocumentId"].ToString());
+                                item["DocumentID"] = Convert.ToInt32(this.ViewState["DocumentId"].ToString());
                                 item["Name"] = this.ViewState["DocumentName"].ToString();
                                 if (reviewer == "")
                                 {
@@ -280,7 +278,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                             SPListItem item = list.Items.Add();
                             item["LibID"] = id;
                             item["LibName"] = this.ViewState["ListName"].ToString();
-                            item["DocumentID"] = Convert.ToInt16(this.ViewState["DocumentId"].ToString());
+                            item["DocumentID"] = Convert.ToInt32(this.ViewState["DocumentId"].ToString());
                             item["Name"] = this.ViewState["DocumentName"].ToString();
                             if (reviewer == "")
                             {
@@ -343,21 +341,29 @@ namespace ProjectsTask.Layouts.ProjectsTask
 
                         SPList documentLib = web.Lists[id];
                         // Adding a field and changing the default view need more than contributor
-                        // rights, so this runs elevated. documentLib still comes from the user's
-                        // web context.
+                        // rights, so this runs elevated, on the library opened again inside the
+                        // elevated code: objects opened before keep the user's rights.
+                        Guid siteID = web.Site.ID;
                         SPSecurity.RunWithElevatedPrivileges(delegate()
                             {
-                                // The column is created once per library and added to the default
-                                // view, so the percentage shows in the library.
-                                bool blnPerComplete = documentLib.Fields.ContainsField("% Complete");
-                                if (!blnPerComplete)
+                                using (SPSite elevatedSite = new SPSite(siteID))
                                 {
+                                    using (SPWeb elevatedWeb = elevatedSite.OpenWeb(web.ID))
+                                    {
+                                        SPList elevatedLib = elevatedWeb.Lists[id];
+                                        // The column is created once per library and added to the default
+                                        // view, so the percentage shows in the library.
+                                        bool blnPerComplete = elevatedLib.Fields.ContainsField("% Complete");
+                                        if (!blnPerComplete)
+                                        {
 
-                                    documentLib.Fields.Add("% Complete", SPFieldType.Number, false);
-                                    documentLib.Update();
-                                    SPView view = documentLib.DefaultView;
-                                    view.ViewFields.Add("% Complete");
-                                    view.Update();
+                                            elevatedLib.Fields.Add("% Complete", SPFieldType.Number, false);
+                                            elevatedLib.Update();
+                                            SPView view = elevatedLib.DefaultView;
+                                            view.ViewFields.Add("% Complete");
+                                            view.Update();
+                                        }
+                                    }
                                 }
                             });
                         SPQuery oQuery1 = new SPQuery();
