@@ -34,11 +34,11 @@ namespace ProjectsTask
             Exception failure = null;
             SPWebApplication webApplication = this.Parent as SPWebApplication;
             SPContentDatabase contentDb = webApplication.ContentDatabases[contentDbId];
-            for (int webcount = 0; webcount < contentDb.Sites.Count; webcount++)
+            for (int siteIndex = 0; siteIndex < contentDb.Sites.Count; siteIndex++)
             {
                 try
                 {
-                    using (SPSite site = contentDb.Sites[webcount])
+                    using (SPSite site = contentDb.Sites[siteIndex])
                     {
                         if (!string.IsNullOrEmpty(site.ToString()))
                         {
@@ -71,23 +71,23 @@ namespace ProjectsTask
             }
         }
 
-        public void CheckTaskDueDate(SPList objLists, string projectTitle, string siteUrl)
+        public void CheckTaskDueDate(SPList objList, string projectTitle, string siteUrl)
         {
             SPListItemCollection objItemcoll;
             SPQuery query = new SPQuery();
             // Filters on the internal name of "% Complete". Only items not at 100 are considered.
             query.Query = "<Where><Neq><FieldRef Name='_x0025__x0020_Complete'/><Value Type='Number'>100</Value></Neq></Where>";
-            objItemcoll = objLists.GetItems(query);
+            objItemcoll = objList.GetItems(query);
             FindTheTask(objItemcoll, projectTitle, siteUrl);
         }
 
         internal void FindTheTask(SPListItemCollection objItemcoll, string projectTitle, string siteUrl)
         {
             string Name = string.Empty;
-            string sendertotrack = string.Empty;
+            string authorEmail = string.Empty;
             string sendercc = string.Empty;
 
-            TaskDueDateEmail ms = new TaskDueDateEmail();
+            TaskDueDateEmail email = new TaskDueDateEmail();
             foreach (SPListItem spLstItem in objItemcoll)
             {
                 Name = string.Empty;
@@ -95,13 +95,13 @@ namespace ProjectsTask
                 {
                     Name = (spLstItem["Name"]).ToString();
                 }
-                sendertotrack = FindAuthorEmailID(spLstItem).ToString();
+                authorEmail = FindAuthorEmailID(spLstItem).ToString();
                 // Mails only on the exact deadline day. Past deadlines and parse failures return 1
                 // and send nothing, so a missed run is never caught up.
                 if (CompareDateTime(spLstItem) == 0) // 0 means both date are equal
                 {
                     string strdate = DateTime.Now.ToShortDateString();
-                    ms.SendMailToAuthor(sendertotrack, sendertotrack, Name, projectTitle, strdate,siteUrl);
+                    email.SendMailToAuthor(authorEmail, authorEmail, Name, projectTitle, strdate,siteUrl);
                 }
             }
         }

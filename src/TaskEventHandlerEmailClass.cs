@@ -30,12 +30,12 @@ namespace ProjectsTask
                 using (MailMessage msgEmail = new MailMessage())
                 {
                     msgEmail.From = new MailAddress(from.ToString());
-                    foreach (string toss in to)
+                    foreach (string recipient in to)
                     {
                         // Empty recipients are skipped, but a malformed address throws and the whole
                         // send is reported as false.
-                        if (toss != "")
-                            msgEmail.To.Add(new MailAddress(toss));
+                        if (recipient != "")
+                            msgEmail.To.Add(new MailAddress(recipient));
 
                     }
 

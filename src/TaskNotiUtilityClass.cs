@@ -77,8 +77,8 @@ namespace ProjectsTask
                 // This table is built but never returned; the result comes only from the adapter
                 // fill into ds.
                 objDataTable.Columns.Add("TaskURL", typeof(string));
-                SPWeb rootWeb = SPContext.Current.Web;
-                UserLogin = rootWeb.CurrentUser.LoginName.ToString();
+                SPWeb currentWeb = SPContext.Current.Web;
+                UserLogin = currentWeb.CurrentUser.LoginName.ToString();
                 con = new SqlConnection(ConfigurationManager.ConnectionStrings["ASPNET_WSS_Content1"].ConnectionString);
                 objSqlcommand = new SqlCommand("proc_WebUrlList", con);
                 objSqlcommand.Parameters.AddWithValue("@UserName", UserLogin.ToString());
@@ -134,13 +134,13 @@ namespace ProjectsTask
         /// split on ',', '|' and ';'; other values are split on ',', '#' and ';'. Order of first
         /// appearance is kept, and tokens without "@" are dropped.
         /// </summary>
-        internal List<string> FindRevEditLoginName(string AuthorName)
+        internal List<string> FindRevEditLoginName(string userValue)
         {
             List<string> lstString = new List<string>();
             bool status;
-            if (AuthorName.ToString().Contains("f|sqlmember|"))
+            if (userValue.ToString().Contains("f|sqlmember|"))
             {
-                string[] strArr = AuthorName.ToString().Split(',', '|', ';');
+                string[] strArr = userValue.ToString().Split(',', '|', ';');
                 foreach (string value in strArr)
                 {
                     if (value.Contains("@"))
@@ -153,7 +153,7 @@ namespace ProjectsTask
             }
             else
             {
-                string[] strArr = AuthorName.ToString().Split(',', '#', ';');
+                string[] strArr = userValue.ToString().Split(',', '#', ';');
                 foreach (string value in strArr)
                 {
                     if (value.Contains("@"))
@@ -215,7 +215,7 @@ namespace ProjectsTask
         /// <returns></returns>
         internal bool FindCheckedData(string taskID)
         {
-            bool IsTrue = false; //([true means completed task and ur loginname is in completed task list no need to send mail])
+            bool isCompleted = false; //([true means completed task and ur loginname is in completed task list no need to send mail])
             try
             {
                 using (SPSite site = new SPSite(MakeProjectUrl()))
@@ -236,7 +236,7 @@ namespace ProjectsTask
                                 // Repeats the CAML filter in code, so a match counts only when both values
                                 // compare exactly as strings.
                                 if (listitem["TaskID"].ToString() == taskID && listitem["UserName"].ToString()==LoginName)
-                                    IsTrue = true;//this task has previously been completed so no need to send mail
+                                    isCompleted = true;//this task has previously been completed so no need to send mail
                             }
                         }
                     }
@@ -245,7 +245,7 @@ namespace ProjectsTask
             catch
             {
             }
-            return IsTrue;
+            return isCompleted;
         }
 
         /// <summary>

@@ -56,22 +56,22 @@ namespace ProjectsTask.Documents_Submitted_For_Review
 
                         if (objUtility.ProjectListExists(objUtility.ProjectLibName))
                         {
-                            SPList lstGuidelinePoints = web.Lists[objUtility.ProjectLibName];
-                            SPQuery qGuidelines = new SPQuery();
+                            SPList lstAllocatedTasks = web.Lists[objUtility.ProjectLibName];
+                            SPQuery qTasks = new SPQuery();
                             // Picks items where the current user is a reviewer or appears among
                             // the editors and the task is not yet at 100 percent. The login name
                             // is XML-escaped so that characters such as & or < cannot break the
                             // CAML.
-                            qGuidelines.Query = @"<Where><And><Or><Eq><FieldRef Name='Reviewers' /><Value Type='UserMulti'>"
+                            qTasks.Query = @"<Where><And><Or><Eq><FieldRef Name='Reviewers' /><Value Type='UserMulti'>"
                             + System.Security.SecurityElement.Escape(web.CurrentUser.LoginName)
                             + @"</Value></Eq><Contains><FieldRef Name='Editors' /><Value Type='UserMulti'>"
                             + System.Security.SecurityElement.Escape(web.CurrentUser.LoginName)
                             + @"</Value></Contains></Or><Neq><FieldRef Name='_x0025__x0020_Complete' /><Value Type='Number'>100</Value></Neq></And></Where>";
 
-                            SPListItemCollection guidelinesCollection = lstGuidelinePoints.GetItems(qGuidelines);
+                            SPListItemCollection tasksCollection = lstAllocatedTasks.GetItems(qTasks);
                             // Rows from every project are appended to the same table, so the grid
                             // shows one combined list across projects.
-                            objUtility.CreateDataRows(guidelinesCollection, ref dtbl);
+                            objUtility.CreateDataRows(tasksCollection, ref dtbl);
                         }
                         #endregion
                     }
@@ -123,21 +123,21 @@ namespace ProjectsTask.Documents_Submitted_For_Review
                 if (e.Row.RowType == DataControlRowType.DataRow)
                 {
                     DataRowView dvRow = (DataRowView)e.Row.DataItem;
-                    CheckBox txtChk = (CheckBox)e.Row.FindControl("chkCompleted");
+                    CheckBox chkCompleted = (CheckBox)e.Row.FindControl("chkCompleted");
                     // The row's values are carried as attributes on the checkbox so that the
                     // CheckedChanged handler can read them back from the sender.
-                    txtChk.Attributes.Add("ID", dvRow["ID"].ToString());
-                    txtChk.Attributes.Add("Name", dvRow["Name"].ToString());
-                    txtChk.Attributes.Add("UrlName", dvRow["UrlName"].ToString());
-                    txtChk.Attributes.Add("CreatedBy", dvRow["CreatedBY"].ToString());
-                    txtChk.Attributes.Add("Project", dvRow["Project"].ToString());
-                    txtChk.Attributes.Add("ReviewDeadline", dvRow["Review Deadline"].ToString());
+                    chkCompleted.Attributes.Add("ID", dvRow["ID"].ToString());
+                    chkCompleted.Attributes.Add("Name", dvRow["Name"].ToString());
+                    chkCompleted.Attributes.Add("UrlName", dvRow["UrlName"].ToString());
+                    chkCompleted.Attributes.Add("CreatedBy", dvRow["CreatedBY"].ToString());
+                    chkCompleted.Attributes.Add("Project", dvRow["Project"].ToString());
+                    chkCompleted.Attributes.Add("ReviewDeadline", dvRow["Review Deadline"].ToString());
 
                     // Each row may come from a different project, so the URL is set per row before
                     // its completed state is checked.
                     objUtility.Projecturl = dvRow["UrlName"].ToString();
                     if (objUtility.FindCheckedData(dvRow["ID"].ToString()))
-                        txtChk.Checked = true;
+                        chkCompleted.Checked = true;
                 }
             }
             catch { }

@@ -40,14 +40,14 @@ namespace ProjectsTask.EventReceiverDeleteListDocInfo
                         // title, document ID and file name.
                         query.Query = "<Where><And><And><And><Eq><FieldRef Name=\"LibID\"/><Value Type=\"Guid\">" + properties.ListId + "</Value></Eq><Eq><FieldRef Name=\"LibName\"/><Value Type=\"Text\">" + SecurityElement.Escape(properties.ListTitle.ToString()) + "</Value></Eq></And><Eq><FieldRef Name=\"DocumentID\"/><Value Type=\"Number\">" + properties.ListItem.ID.ToString() + "</Value></Eq></And><Eq><FieldRef Name=\"Name\"/><Value Type=\"Text\">" + SecurityElement.Escape(properties.ListItem.Name.ToString()) + "</Value></Eq></And></Where>";
                         objItemCol = mylist.GetItems(query);
-                        SPListItem spList;
+                        SPListItem currentItem;
                         // Deleting removes the item from the collection, so index 0 is re-read
                         // until it is empty. A failed delete throws to the catch block instead of
                         // looping forever.
                         while (objItemCol.Count > 0)
                         {
-                            spList = objItemCol[0];
-                            spList.Delete();
+                            currentItem = objItemCol[0];
+                            currentItem.Delete();
                         }
                     }
                 }

@@ -224,12 +224,12 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                                     // remaining editors still get their grant.
                                     if (!IsGroup && allUser.Cast<SPUser>().Any(u => u.ID == nGroupUsers))
                                     {
-                                        SPUser AuthorUser = allUser.GetByID(nGroupUsers);
+                                        SPUser user = allUser.GetByID(nGroupUsers);
 
-                                        SPRoleAssignment newRoleAssignment = new SPRoleAssignment(AuthorUser);
-                                        SPRoleDefinitionBindingCollection users = newRoleAssignment.RoleDefinitionBindings;
+                                        SPRoleAssignment newRoleAssignment = new SPRoleAssignment(user);
+                                        SPRoleDefinitionBindingCollection roleDefBindings = newRoleAssignment.RoleDefinitionBindings;
 
-                                        users.Add(roleDefs["Contribute"]);
+                                        roleDefBindings.Add(roleDefs["Contribute"]);
 
                                         roles.Add(newRoleAssignment);
 
@@ -269,12 +269,12 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
 
                                     if (!IsGroup && allUser.Cast<SPUser>().Any(u => u.ID == nGroupUsers))
                                     {
-                                        SPUser AuthorUser = allUser.GetByID(nGroupUsers);
+                                        SPUser user = allUser.GetByID(nGroupUsers);
 
-                                        SPRoleAssignment newRoleAssignment = new SPRoleAssignment(AuthorUser);
-                                        SPRoleDefinitionBindingCollection users = newRoleAssignment.RoleDefinitionBindings;
+                                        SPRoleAssignment newRoleAssignment = new SPRoleAssignment(user);
+                                        SPRoleDefinitionBindingCollection roleDefBindings = newRoleAssignment.RoleDefinitionBindings;
 
-                                        users.Add(roleDefs["Read"]);
+                                        roleDefBindings.Add(roleDefs["Read"]);
 
                                         roles.Add(newRoleAssignment);
                                     }
@@ -298,9 +298,9 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                                 SPUser AuthorUser = allUser.GetByID(nAuthorUserID);
 
                                 SPRoleAssignment newRoleAssignment = new SPRoleAssignment(AuthorUser);
-                                SPRoleDefinitionBindingCollection users = newRoleAssignment.RoleDefinitionBindings;
+                                SPRoleDefinitionBindingCollection roleDefBindings = newRoleAssignment.RoleDefinitionBindings;
 
-                                users.Add(roleDefs["Contribute"]);
+                                roleDefBindings.Add(roleDefs["Contribute"]);
 
                                 roles.Add(newRoleAssignment);
                             }

@@ -146,9 +146,9 @@ namespace ProjectsTask.Features.ProjectTaskEventHandler
                                 dtReviewDate.DisplayFormat = SPDateTimeFieldFormatType.DateOnly;
                                 dtReviewDate.Update();
 
-                                SPFieldUser tmpUser = (SPFieldUser)lstTask.Fields["Created By"];
-                                tmpUser.LookupField = "EMail";
-                                tmpUser.Update();
+                                SPFieldUser createdByField = (SPFieldUser)lstTask.Fields["Created By"];
+                                createdByField.LookupField = "EMail";
+                                createdByField.Update();
 
                                 lstTask.Update();
                                 #endregion

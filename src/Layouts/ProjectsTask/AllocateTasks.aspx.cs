@@ -76,7 +76,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
 
 
                                 string s;
-                                int i = 0;
+                                int groupId = 0;
                                 // The loop keeps the last group whose name contains "Members"
                                 // after the first character; IndexOf must be greater than 0, so a
                                 // name that starts with "Members" is skipped. If no group matches,
@@ -85,12 +85,12 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                 {
                                     s = group.Name;
                                     if (s.IndexOf("Members") > 0)
-                                        i = group.ID;
+                                        groupId = group.ID;
 
                                     // This is set on every pass, but only the value from the last
                                     // pass counts.
-                                    peReviewers.SharePointGroupID = i;
-                                    peEditors.SharePointGroupID = i;
+                                    peReviewers.SharePointGroupID = groupId;
+                                    peEditors.SharePointGroupID = groupId;
                                 }
 
                             }
@@ -223,7 +223,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                             SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
                                             valuesR.Add(value);
                                         }
-                                        catch (Exception samp)
+                                        catch (Exception ex)
                                         { }
                                     }
                                     item["Reviewers"] = valuesR;
@@ -246,7 +246,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                             SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
                                             valuesE.Add(value);
                                         }
-                                        catch (Exception gup)
+                                        catch (Exception ex)
                                         { }
                                     }
                                     item["Editors"] = valuesE;
@@ -297,7 +297,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                         SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
                                         valuesR.Add(value);
                                     }
-                                    catch (Exception samp)
+                                    catch (Exception ex)
                                     { }
                                 }
                                 item["Reviewers"] = valuesR;
@@ -320,7 +320,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                         SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
                                         valuesE.Add(value);
                                     }
-                                    catch (Exception gup)
+                                    catch (Exception ex)
                                     { }
                                 }
                                 item["Editors"] = valuesE;
@@ -366,15 +366,15 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                     }
                                 }
                             });
-                        SPQuery oQuery1 = new SPQuery();
-                        oQuery1.Query = "<Where><Eq><FieldRef Name=\"ID\"/><Value Type=\"Integer\">" + System.Security.SecurityElement.Escape(this.ViewState["DocumentId"].ToString()) + "</Value></Eq></Where>";
-                        SPListItemCollection items1 = documentLib.GetItems(oQuery1);
+                        SPQuery documentQuery = new SPQuery();
+                        documentQuery.Query = "<Where><Eq><FieldRef Name=\"ID\"/><Value Type=\"Integer\">" + System.Security.SecurityElement.Escape(this.ViewState["DocumentId"].ToString()) + "</Value></Eq></Where>";
+                        SPListItemCollection documentItems = documentLib.GetItems(documentQuery);
 
-                        if (items1.Count > 0)
+                        if (documentItems.Count > 0)
                         {
-                            for (int listIndex = 0; listIndex < items1.Count; listIndex++)
+                            for (int listIndex = 0; listIndex < documentItems.Count; listIndex++)
                             {
-                                SPListItem item = items1[listIndex];
+                                SPListItem item = documentItems[listIndex];
                                 // The percentage is copied as typed text, so the value must parse
                                 // as a number.
                                 item["% Complete"] = complete;
@@ -392,8 +392,8 @@ namespace ProjectsTask.Layouts.ProjectsTask
 
                             string[] accounts = (reviewer + ',' + editor).Split(',');
 
-                            TaskEventHandlerEmailClass obj = new TaskEventHandlerEmailClass();
-                            bool success = obj.SendMailToRevewerAndEditor(taskAllocatedBy, this.ViewState["DocumentName"].ToString(), this.ViewState["Title"].ToString(), comments, reviewDeadline.ToString(), (SPContext.Current.Web.Url.ToString() + "/" + this.ViewState["ListName"].ToString()), accounts);
+                            TaskEventHandlerEmailClass email = new TaskEventHandlerEmailClass();
+                            bool success = email.SendMailToRevewerAndEditor(taskAllocatedBy, this.ViewState["DocumentName"].ToString(), this.ViewState["Title"].ToString(), comments, reviewDeadline.ToString(), (SPContext.Current.Web.Url.ToString() + "/" + this.ViewState["ListName"].ToString()), accounts);
                         }
                     }
                 }
