@@ -275,9 +275,9 @@ namespace ProjectsTask
         /// Returns true when no completion row exists for this task and LoginName, or when the
         /// completion list is absent. This is the inverse of FindCheckedData.
         /// </summary>
-        public bool  IsCompletedTask(string ID)
+        public bool  IsOpenTask(string ID)
         {
-            bool IsTrue = true;
+            bool isOpen = true;
             using (SPSite site = new SPSite(MakeProjectUrl()))
             {
                 using (SPWeb web = site.OpenWeb())
@@ -293,11 +293,11 @@ namespace ProjectsTask
 
                         objItemcol = splst.GetItems(query);
                         if (objItemcol.Count > 0)
-                            IsTrue = false;
+                            isOpen = false;
                     }
                 }
             }
-            return IsTrue;
+            return isOpen;
             // end of using
         }
 

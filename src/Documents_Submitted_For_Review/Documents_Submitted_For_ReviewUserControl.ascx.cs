@@ -162,7 +162,7 @@ namespace ProjectsTask.Documents_Submitted_For_Review
                 // Unticking does nothing; only a tick leads to a check and an e-mail.
                 if (chk.Checked)
                 {
-                    if (objUtility.IsCompletedTask(taskID))
+                    if (objUtility.IsOpenTask(taskID))
                     {
                         // The completion is recorded only after the mail succeeds, so a failed
                         // send leaves the task unrecorded and it can be ticked again.
