@@ -44,12 +44,10 @@ namespace ProjectsTask
                     string strname = string.Empty;
                     PickerEntity pickerItem = (PickerEntity) peControl.ResolvedEntities[i];
 
-                    SPUserInfo objuser = new SPUserInfo();
-                    objuser.LoginName = pickerItem.Key;
-                    strname = objuser.LoginName;
+                    strname = pickerItem.Key;
                     if (strname.ToString().Contains("f|sqlmember|"))
                     {
-                        string Addstring = strname.ToString().Substring(objuser.LoginName.ToString().LastIndexOf('|'));
+                        string Addstring = strname.Substring(strname.LastIndexOf('|'));
                         strname = (Addstring.Trim('|')).Trim().ToString();
                     }
                     else

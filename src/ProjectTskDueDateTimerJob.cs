@@ -85,7 +85,6 @@ namespace ProjectsTask
         {
             string Name = string.Empty;
             string authorEmail = string.Empty;
-            string sendercc = string.Empty;
 
             TaskDueDateEmail email = new TaskDueDateEmail();
             foreach (SPListItem spLstItem in objItemcoll)

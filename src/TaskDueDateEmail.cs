@@ -52,12 +52,11 @@ namespace ProjectsTask
             {
                 using (SPWeb web = site.OpenWeb())
                 {
-                    bool chk = false;
                     try
                     {
-                        // The second argument, false, sends the message without HTML encoding. The
+                        // The third argument, false, sends the message without HTML encoding. The
                         // body from Msgbody is HTML.
-                        sendMailStatus = SPUtility.SendEmail(web, chk, false, to, subject, message);
+                        sendMailStatus = SPUtility.SendEmail(web, false, false, to, subject, message);
                     }
                     catch
                     {

@@ -63,7 +63,6 @@ namespace ProjectsTask
         private string Msgbody(string mailFrom, string name, string title, string comment, string deadline, string url)
         {
             string emailBody = string.Empty;
-            string tableRow = string.Empty;
 
             emailBody += "<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.0 Transitional//EN\"> ";
             emailBody += "<html><head><title> Send Request Mail </title>";

@@ -60,12 +60,10 @@ namespace ProjectsTask
 
         #region Draft Email Body
         /// <summary>
-        /// Every value is HTML-encoded because the body is sent as HTML; strSubject is never used.
+        /// Every value is HTML-encoded because the body is sent as HTML.
         /// </summary>
         protected string Msgbody(string from, string taskName, string projectName, string ReviewDeadline)
         {
-
-            string strSubject = string.Empty;
             string info = string.Empty;
             info = info + "<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.0 Transitional//EN\"> ";
             info = info + "<html><head><title> Send Request Mail </title>";

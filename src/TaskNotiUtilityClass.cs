@@ -71,12 +71,8 @@ namespace ProjectsTask
             DataSet ds = new DataSet();
             string UserLogin;
             SqlConnection con = new SqlConnection();
-            DataTable objDataTable = new DataTable();
             try
             {
-                // This table is built but never returned; the result comes only from the adapter
-                // fill into ds.
-                objDataTable.Columns.Add("TaskURL", typeof(string));
                 SPWeb currentWeb = SPContext.Current.Web;
                 UserLogin = currentWeb.CurrentUser.LoginName.ToString();
                 con = new SqlConnection(ConfigurationManager.ConnectionStrings["ASPNET_WSS_Content1"].ConnectionString);
@@ -284,7 +280,6 @@ namespace ProjectsTask
                 {
                     if (ProjectListExists(CheckedListName))
                     {
-                        SPUser user = web.CurrentUser;
                         web.AllowUnsafeUpdates = true;
                         SPList splst = web.Lists[CheckedListName];
                         SPListItemCollection objItemcol;

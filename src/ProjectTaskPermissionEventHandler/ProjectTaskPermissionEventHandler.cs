@@ -127,7 +127,6 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                     {
                         // get the List and the Item
                         SPList list = web.Lists[listID];
-                        SPRoleAssignmentCollection roleAsgmts = list.RoleAssignments;
                         SPListItem listItem = list.GetItemById(itemID);
 
                         // Drops all unique assignments, so the item takes the library's
@@ -171,7 +170,6 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                     {
                         // get the List and the Item
                         SPList list = web.Lists[listID];
-                        SPRoleAssignmentCollection roleAsgmts = list.RoleAssignments;
                         SPListItem listItem = list.GetItemById(itemID);
 
                         // Passing false copies no parent assignments, and the loop below still
@@ -185,7 +183,6 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
 
 
                         SPUserCollection allUser = web.AllUsers;
-                        SPGroupCollection allGroups = web.SiteGroups;
                         int totalUserPermission;
 
                         // Removes from the end so that removing an assignment never shifts the
@@ -203,8 +200,7 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                             {
                                 foreach (String approvalGroup in getUserIDsFromPeopleColumn(listItem.File.Properties["Editors"].ToString()))
                                 {
-                                    string strGroupUsers = approvalGroup;
-                                    int nGroupUsers = int.Parse(strGroupUsers);
+                                    int nGroupUsers = int.Parse(approvalGroup);
 
                                     Boolean IsGroup = false;
 
@@ -254,8 +250,7 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                             {
                                 foreach (String approvalGroup in getUserIDsFromPeopleColumn(listItem.File.Properties["Reviewers"].ToString()))
                                 {
-                                    string strGroupUsers = approvalGroup;
-                                    int nGroupUsers = int.Parse(strGroupUsers);
+                                    int nGroupUsers = int.Parse(approvalGroup);
 
                                     Boolean IsGroup = false;
 
@@ -495,7 +490,7 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                             if (percentComplete != "1")
                             {
                                 TaskEventHandlerEmailClass email = new TaskEventHandlerEmailClass();
-                                Boolean res = email.SendMailToRevewerAndEditor(strCurrentUser, name, title, comments, reviewDeadline, web.Url, emailStr);
+                                email.SendMailToRevewerAndEditor(strCurrentUser, name, title, comments, reviewDeadline, web.Url, emailStr);
                             }
 
                         }

@@ -227,11 +227,6 @@ namespace Microsoft.SharePoint
         public override string ToString() { return Name; }
     }
 
-    public struct SPUserInfo
-    {
-        public string LoginName;
-    }
-
     public sealed class SPUserCollection : IEnumerable<SPUser>
     {
         private readonly SiteData site;

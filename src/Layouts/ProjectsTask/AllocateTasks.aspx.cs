@@ -75,7 +75,6 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                 SPGroupCollection col = web.Groups;
 
 
-                                string s;
                                 int groupId = 0;
                                 // The loop keeps the last group whose name contains "Members"
                                 // after the first character; IndexOf must be greater than 0, so a
@@ -83,8 +82,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                 // both pickers get group id 0.
                                 foreach (SPGroup group in col)
                                 {
-                                    s = group.Name;
-                                    if (s.IndexOf("Members") > 0)
+                                    if (group.Name.IndexOf("Members") > 0)
                                         groupId = group.ID;
 
                                     // This is set on every pass, but only the value from the last
@@ -110,7 +108,6 @@ namespace ProjectsTask.Layouts.ProjectsTask
 
         private void FetchInputFileDetails()
         {
-            String strPublicationType = String.Empty;
             // Throws FormatException when List is not a GUID, which the Page_Load catch swallows.
             Guid id = new Guid(Request.QueryString["List"].ToString());
             using (SPSite site = new SPSite(SPContext.Current.Web.Url))
@@ -181,7 +178,6 @@ namespace ProjectsTask.Layouts.ProjectsTask
 
                     using (SPWeb web = site.OpenWeb())
                     {
-                        SPUser user = web.CurrentUser;
                         // Needed because the task item and the library are written during a
                         // postback from a GET-created page.
                         web.AllowUnsafeUpdates = true;
@@ -219,8 +215,8 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                         try
                                         {
                                             web.EnsureUser(account);
-                                            SPUser user1 = web.SiteUsers[account];
-                                            SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
+                                            SPUser user = web.SiteUsers[account];
+                                            SPFieldUserValue value = new SPFieldUserValue(web, user.ID, user.LoginName);
                                             valuesR.Add(value);
                                         }
                                         catch (Exception ex)
@@ -242,8 +238,8 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                         try
                                         {
                                             web.EnsureUser(account);
-                                            SPUser user1 = web.SiteUsers[account];
-                                            SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
+                                            SPUser user = web.SiteUsers[account];
+                                            SPFieldUserValue value = new SPFieldUserValue(web, user.ID, user.LoginName);
                                             valuesE.Add(value);
                                         }
                                         catch (Exception ex)
@@ -293,8 +289,8 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                     try
                                     {
                                         web.EnsureUser(account);
-                                        SPUser user1 = web.SiteUsers[account];
-                                        SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
+                                        SPUser user = web.SiteUsers[account];
+                                        SPFieldUserValue value = new SPFieldUserValue(web, user.ID, user.LoginName);
                                         valuesR.Add(value);
                                     }
                                     catch (Exception ex)
@@ -316,8 +312,8 @@ namespace ProjectsTask.Layouts.ProjectsTask
                                     try
                                     {
                                         web.EnsureUser(account);
-                                        SPUser user1 = web.SiteUsers[account];
-                                        SPFieldUserValue value = new SPFieldUserValue(web, user1.ID, user1.LoginName);
+                                        SPUser user = web.SiteUsers[account];
+                                        SPFieldUserValue value = new SPFieldUserValue(web, user.ID, user.LoginName);
                                         valuesE.Add(value);
                                     }
                                     catch (Exception ex)
@@ -393,7 +389,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                             string[] accounts = (reviewer + ',' + editor).Split(',');
 
                             TaskEventHandlerEmailClass email = new TaskEventHandlerEmailClass();
-                            bool success = email.SendMailToRevewerAndEditor(taskAllocatedBy, this.ViewState["DocumentName"].ToString(), this.ViewState["Title"].ToString(), comments, reviewDeadline.ToString(), (SPContext.Current.Web.Url.ToString() + "/" + this.ViewState["ListName"].ToString()), accounts);
+                            email.SendMailToRevewerAndEditor(taskAllocatedBy, this.ViewState["DocumentName"].ToString(), this.ViewState["Title"].ToString(), comments, reviewDeadline.ToString(), (SPContext.Current.Web.Url.ToString() + "/" + this.ViewState["ListName"].ToString()), accounts);
                         }
                     }
                 }
@@ -420,7 +416,6 @@ namespace ProjectsTask.Layouts.ProjectsTask
         /// </summary>
         private void PopulateDocumentDetails()
         { 
-            String strPublicationType = String.Empty;
             Guid id = new Guid(Request.QueryString["List"].ToString());
 
             objCommon = new Common();
@@ -429,7 +424,6 @@ namespace ProjectsTask.Layouts.ProjectsTask
 
                 using (SPWeb web = site.OpenWeb())
                 {
-                    SPUser user = web.CurrentUser;
                     web.AllowUnsafeUpdates = true;
 
                     SPList list = web.Lists["Allocated Tasks"];
