@@ -45,10 +45,10 @@ namespace ProjectsTask
                     PickerEntity pickerItem = (PickerEntity) peControl.ResolvedEntities[i];
 
                     strname = pickerItem.Key;
-                    if (strname.ToString().Contains("f|sqlmember|"))
+                    if (strname.Contains("f|sqlmember|"))
                     {
                         string Addstring = strname.Substring(strname.LastIndexOf('|'));
-                        strname = (Addstring.Trim('|')).Trim().ToString();
+                        strname = (Addstring.Trim('|')).Trim();
                     }
                     else
                         strname = pickerItem.Key;

@@ -42,11 +42,11 @@ namespace ProjectsTask
                     {
                         if (!string.IsNullOrEmpty(site.ToString()))
                         {
-                            if (ProjectListExists(site.RootWeb.Site.Url.ToString()))
+                            if (ProjectListExists(site.RootWeb.Site.Url))
                             {
                                 // Passes the root web's ToString() as the project title and the site
                                 // URL as the link for the author email.
-                                CheckTaskDueDate(site.RootWeb.Lists["Allocated Tasks"], site.RootWeb.Lists.Web.ToString(), site.RootWeb.Site.Url.ToString());
+                                CheckTaskDueDate(site.RootWeb.Lists["Allocated Tasks"], site.RootWeb.Lists.Web.ToString(), site.RootWeb.Site.Url);
                             }
                         }
                     }
@@ -94,7 +94,7 @@ namespace ProjectsTask
                 {
                     Name = (spLstItem["Name"]).ToString();
                 }
-                authorEmail = FindAuthorEmailID(spLstItem).ToString();
+                authorEmail = FindAuthorEmailID(spLstItem);
                 // Mails only on the exact deadline day. Past deadlines and parse failures return 1
                 // and send nothing, so a missed run is never caught up.
                 if (CompareDateTime(spLstItem) == 0) // 0 means both date are equal
@@ -122,7 +122,7 @@ namespace ProjectsTask
             {
                 // Round-trips the date through "d/M/yyyy" and splits on '/'. The invariant culture
                 // keeps '/' as the separator whatever the server's culture.
-                string[] dateArray = string.Format(CultureInfo.InvariantCulture, "{0:d/M/yyyy}", spLstItem["Review Deadline"]).ToString().Split('/');
+                string[] dateArray = string.Format(CultureInfo.InvariantCulture, "{0:d/M/yyyy}", spLstItem["Review Deadline"]).Split('/');
                 int day = Convert.ToInt32(dateArray[0]);
                 int month = Convert.ToInt32(dateArray[1]);
                 int year = Convert.ToInt32(dateArray[2]);

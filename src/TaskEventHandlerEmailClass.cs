@@ -29,7 +29,7 @@ namespace ProjectsTask
 
                 using (MailMessage msgEmail = new MailMessage())
                 {
-                    msgEmail.From = new MailAddress(from.ToString());
+                    msgEmail.From = new MailAddress(from);
                     foreach (string recipient in to)
                     {
                         // Empty recipients are skipped, but a malformed address throws and the whole

@@ -39,7 +39,7 @@ namespace ProjectsTask
                 using (MailMessage objMail = new MailMessage())
                 using (SmtpClient client = new SmtpClient())
                 {
-                    objMail.From = new MailAddress(from.ToString());
+                    objMail.From = new MailAddress(from);
                     objMail.To.Add(new MailAddress(to));
                     objMail.Subject = subject;
                     objMail.Body = message;

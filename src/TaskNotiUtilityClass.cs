@@ -74,10 +74,10 @@ namespace ProjectsTask
             try
             {
                 SPWeb currentWeb = SPContext.Current.Web;
-                UserLogin = currentWeb.CurrentUser.LoginName.ToString();
+                UserLogin = currentWeb.CurrentUser.LoginName;
                 con = new SqlConnection(ConfigurationManager.ConnectionStrings["ASPNET_WSS_Content1"].ConnectionString);
                 objSqlcommand = new SqlCommand("proc_WebUrlList", con);
-                objSqlcommand.Parameters.AddWithValue("@UserName", UserLogin.ToString());
+                objSqlcommand.Parameters.AddWithValue("@UserName", UserLogin);
                 objSqlcommand.CommandType = CommandType.StoredProcedure;
                 con.Open();
                 SqlDataAdapter objAdp = new SqlDataAdapter();
@@ -114,7 +114,7 @@ namespace ProjectsTask
             {
                 using (SPWeb RootWeb = site.RootWeb)
                 {
-                   string[] UserCollArr = RootWeb.CurrentUser.LoginName.ToString().Split('|',';');
+                   string[] UserCollArr = RootWeb.CurrentUser.LoginName.Split('|',';');
                    foreach (string strLogin in UserCollArr)
                    {
                        if (strLogin.Contains("@"))
@@ -134,9 +134,9 @@ namespace ProjectsTask
         {
             List<string> lstString = new List<string>();
             bool status;
-            if (userValue.ToString().Contains("f|sqlmember|"))
+            if (userValue.Contains("f|sqlmember|"))
             {
-                string[] strArr = userValue.ToString().Split(',', '|', ';');
+                string[] strArr = userValue.Split(',', '|', ';');
                 foreach (string value in strArr)
                 {
                     if (value.Contains("@"))
@@ -149,7 +149,7 @@ namespace ProjectsTask
             }
             else
             {
-                string[] strArr = userValue.ToString().Split(',', '#', ';');
+                string[] strArr = userValue.Split(',', '#', ';');
                 foreach (string value in strArr)
                 {
                     if (value.Contains("@"))

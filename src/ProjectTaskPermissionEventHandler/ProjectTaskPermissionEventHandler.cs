@@ -25,11 +25,11 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                 // not rewrite permissions.
                 if (properties.ListItem.File.CheckOutStatus == SPFile.SPCheckOutStatus.None)
                 {
-                    string BEditors = FindBeforePropertiesValu(properties, "Editors").ToString();
-                    string BReviewers = FindBeforePropertiesValu(properties, "Reviewers").ToString();
+                    string BEditors = FindBeforePropertiesValu(properties, "Editors");
+                    string BReviewers = FindBeforePropertiesValu(properties, "Reviewers");
 
-                    string AEditors = FindAfterPropertiesValu(properties, "Editors").ToString();
-                    string AReviewers = FindAfterPropertiesValu(properties, "Reviewers").ToString();
+                    string AEditors = FindAfterPropertiesValu(properties, "Editors");
+                    string AReviewers = FindAfterPropertiesValu(properties, "Reviewers");
 
                     // Inheritance is restored only when at least one list had values before the
                     // update and both are now empty. If both were already empty, nothing is done.
@@ -337,7 +337,7 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
 
                         // Parses the AllUsers XML. Each child of Users carries LoginName and ID
                         // attributes.
-                        XDocument xmlDoc = XDocument.Parse(web.AllUsers.Xml.ToString());
+                        XDocument xmlDoc = XDocument.Parse(web.AllUsers.Xml);
                         // Matches the whole login name, ignoring case as SharePoint does. No match
                         // makes element[0] throw.
                         var element = (from doc in xmlDoc.Elements("Users").Elements()
@@ -518,7 +518,7 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
                     {
                         // Takes the last '@'-containing fragment of the login name. If no fragment
                         // contains '@', the empty string is returned.
-                        string[] currentLgn = web.CurrentUser.LoginName.ToString().Split('|', ';');
+                        string[] currentLgn = web.CurrentUser.LoginName.Split('|', ';');
 
                         foreach (string lgn in currentLgn)
                         {

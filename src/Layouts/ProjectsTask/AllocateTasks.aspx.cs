@@ -389,7 +389,7 @@ namespace ProjectsTask.Layouts.ProjectsTask
                             string[] accounts = (reviewer + ',' + editor).Split(',');
 
                             TaskEventHandlerEmailClass email = new TaskEventHandlerEmailClass();
-                            email.SendMailToRevewerAndEditor(taskAllocatedBy, this.ViewState["DocumentName"].ToString(), this.ViewState["Title"].ToString(), comments, reviewDeadline.ToString(), (SPContext.Current.Web.Url.ToString() + "/" + this.ViewState["ListName"].ToString()), accounts);
+                            email.SendMailToRevewerAndEditor(taskAllocatedBy, this.ViewState["DocumentName"].ToString(), this.ViewState["Title"].ToString(), comments, reviewDeadline.ToString(), (SPContext.Current.Web.Url + "/" + this.ViewState["ListName"].ToString()), accounts);
                         }
                     }
                 }
