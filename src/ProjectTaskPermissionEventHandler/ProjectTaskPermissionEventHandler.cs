@@ -154,7 +154,6 @@ namespace ProjectsTask.ProjectTaskPermissionEventHandler
             Guid webID;
             Guid listID = properties.ListId;
             int itemID = properties.ListItem.ID;
-            string currentUserID = properties.CurrentUserId.ToString();
 
             using (SPWeb web = properties.OpenWeb())
             {
