@@ -35,7 +35,7 @@ namespace ProjectsTask
         public string GetPickerUserLogin(PeopleEditor peControl)
         {
             string UserName = string.Empty;
-            string Username = string.Empty;
+            string userLogins = string.Empty;
             int i = 0;
             if (peControl.ResolvedEntities.Count > 0)
             {
@@ -47,15 +47,15 @@ namespace ProjectsTask
                     strname = pickerItem.Key;
                     if (strname.Contains("f|sqlmember|"))
                     {
-                        string Addstring = strname.Substring(strname.LastIndexOf('|'));
-                        strname = (Addstring.Trim('|')).Trim();
+                        string loginPart = strname.Substring(strname.LastIndexOf('|'));
+                        strname = (loginPart.Trim('|')).Trim();
                     }
                     else
                         strname = pickerItem.Key;
 
-                    Username = Username + strname + ",";
+                    userLogins = userLogins + strname + ",";
                 }
-                UserName = Username.TrimEnd(',');
+                UserName = userLogins.TrimEnd(',');
             }
             return UserName;
         }
